@@ -93,4 +93,11 @@ namespace Patcher {
             else File.Move(temp, userPath);
         }
     }
+
+    internal static class Program {
+        internal static void Main()
+        {
+            BootstrapConfig.Ensure(Directory.GetCurrentDirectory());
+        }
+    }
 }
