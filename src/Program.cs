@@ -23,8 +23,7 @@ namespace Patcher {
             int bomLength = oldBytes.Length >= 3 && oldBytes[0] == 0xEF && oldBytes[1] == 0xBB && oldBytes[2] == 0xBF ? 3 : 0;
             // Latin-1 maps every byte to one char and back, so UTF-8 or any other bytes round-trip
             // unchanged.
-            Encoding latin1 = Encoding.GetEncoding(28591);
-            string oldText = latin1.GetString(oldBytes, bomLength, oldBytes.Length - bomLength);
+            string oldText = Encoding.Latin1.GetString(oldBytes, bomLength, oldBytes.Length - bomLength);
             // When any CRLF exists, lone LFs stay inside lines and are rejoined unchanged.
             string lineBreak = oldText.Contains("\r\n") ? "\r\n" : "\n";
             List<string> lines = new List<string>(oldText.Split(new[] { lineBreak }, StringSplitOptions.None));
@@ -77,7 +76,7 @@ namespace Patcher {
                     insertAt++;
                 }
             }
-            byte[] textBytes = latin1.GetBytes(string.Join(lineBreak, lines.ToArray()));
+            byte[] textBytes = Encoding.Latin1.GetBytes(string.Join(lineBreak, lines.ToArray()));
             byte[] newBytes = new byte[bomLength + textBytes.Length];
             if (bomLength > 0) Array.Copy(oldBytes, newBytes, bomLength);
             Array.Copy(textBytes, 0, newBytes, bomLength, textBytes.Length);
