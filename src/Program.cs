@@ -76,7 +76,7 @@ namespace Patcher {
                     insertAt++;
                 }
             }
-            byte[] textBytes = Encoding.Latin1.GetBytes(string.Join(lineBreak, lines.ToArray()));
+            byte[] textBytes = Encoding.Latin1.GetBytes(string.Join(lineBreak, lines));
             byte[] newBytes = new byte[bomLength + textBytes.Length];
             if (bomLength > 0) Array.Copy(oldBytes, newBytes, bomLength);
             Array.Copy(textBytes, 0, newBytes, bomLength, textBytes.Length);
